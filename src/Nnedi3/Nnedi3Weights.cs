@@ -94,7 +94,7 @@ public sealed class Nnedi3Weights
 
             // Neuron i's mean weight goes in slot 49 + i, after the 48 averaged window weights and
             // the averaged bias.
-            kernel[WindowSize + 1 + i] = sum / 48;
+            kernel[WindowSize + 1 + i] = sum / WindowSize;
         }
 
         for (var n = 0; n < Neurons; n++)
