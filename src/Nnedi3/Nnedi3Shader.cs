@@ -6,7 +6,7 @@ namespace ZalnoTia.Plugin.Nnedi3;
 /// </summary>
 public static partial class Nnedi3Shader
 {
-    /// <summary>The model records' sampler stage.</summary>
+    /// <summary>The weight texture's sampler stage.</summary>
     public const uint WeightStage = 7;
 
     /// <summary>The predicted-luma texture's sampler stage in the composition run.</summary>
