@@ -17,7 +17,8 @@ public sealed class Nnedi3Plugin : IColossusPlugin
     public string License => "GPL-2.0-or-later";
     public string SourceUrl => "https://downloads.example/zalnotia/plugins/";
 
-    static WeightTexture Network { get; } = new(Nnedi3Weights.TexelsPerNeuron, Nnedi3Weights.TextureHeight, Nnedi3Weights.Load().Texels());
+    static WeightTexture Network { get; } =
+        new(Nnedi3Weights.TexelsPerNeuron, Nnedi3Weights.TextureHeight, Nnedi3Weights.Load().Texels());
 
     // Rows, then columns: each new line is the average of its neighbours, shifted to the luma
     // the network predicts for the gap.
